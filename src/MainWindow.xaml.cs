@@ -1,0 +1,171 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using NAudio.CoreAudioApi;
+using NAudio.Wave;
+
+namespace CyvoBex;
+
+/// <summary>
+/// Encoder window: captures the default input device, runs it through the dynamics processor and
+/// hands it to the AAC/Icecast streamer.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private const int SampleRate = 48000;
+
+    private readonly AacIcecastStreamer _streamer = new();
+    private readonly AudioDynamicsProcessor _processor = new(SampleRate);
+    private readonly DispatcherTimer _gainReductionTimer;
+    private WasapiCapture? _capture;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+
+        ModeComboBox.ItemsSource = Enum.GetValues<DynamicsMode>();
+        ModeComboBox.SelectedItem = _processor.Mode;
+
+        // The streamer raises both events from its own threads.
+        _streamer.LogMessage += message => Dispatcher.BeginInvoke(() => AppendLog(message));
+        _streamer.ErrorMessage += message => Dispatcher.BeginInvoke(() => OnStreamerError(message));
+
+        _gainReductionTimer = new DispatcherTimer
+        {
+            Interval = TimeSpan.FromMilliseconds(250)
+        };
+        _gainReductionTimer.Tick += (_, _) =>
+        {
+            GainReductionText.Text =
+                $"Compresor: -{_processor.CompressorGainReductionDb:0.0} dB   " +
+                $"Limitador: -{_processor.LimiterGainReductionDb:0.0} dB";
+        };
+        _gainReductionTimer.Start();
+
+        Closed += OnClosed;
+    }
+
+    private async void StartButton_Click(object sender, RoutedEventArgs e)
+    {
+        StartButton.IsEnabled = false;
+        ShowStatus("Conectando con Icecast...", Brushes.LightSteelBlue);
+
+        try
+        {
+            // An unparsable port stays 0, which the streamer rejects with its own message.
+            int.TryParse(PortTextBox.Text.Trim(), out var port);
+
+            await _streamer.StartAsync(
+                HostTextBox.Text.Trim(),
+                port,
+                MountTextBox.Text.Trim(),
+                UserTextBox.Text.Trim(),
+                SourcePasswordBox.Password);
+
+            StartCapture();
+
+            StopButton.IsEnabled = true;
+            ShowStatus("Transmitiendo.", Brushes.LightGreen);
+        }
+        catch (Exception ex)
+        {
+            StopCapture();
+
+            if (_streamer.IsRunning)
+                await _streamer.StopAsync();
+
+            ShowError(ex.Message);
+            StartButton.IsEnabled = true;
+        }
+    }
+
+    private async void StopButton_Click(object sender, RoutedEventArgs e)
+    {
+        await StopTransmissionAsync();
+        ShowStatus("Transmisión detenida.", Brushes.LightSteelBlue);
+    }
+
+    private void ModeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (ModeComboBox.SelectedItem is DynamicsMode mode)
+            _processor.SetMode(mode);
+    }
+
+    private void StartCapture()
+    {
+        // Shared mode converts the device's own format to this one.
+        var capture = new WasapiCapture
+        {
+            WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 2)
+        };
+
+        capture.DataAvailable += OnCaptureDataAvailable;
+        _capture = capture;
+        capture.StartRecording();
+    }
+
+    private void StopCapture()
+    {
+        var capture = _capture;
+        _capture = null;
+
+        if (capture is null)
+            return;
+
+        capture.DataAvailable -= OnCaptureDataAvailable;
+        capture.StopRecording();
+        capture.Dispose();
+    }
+
+    /// <summary>
+    /// Runs on the capture thread; the streamer only copies the buffer into its queue.
+    /// </summary>
+    private void OnCaptureDataAvailable(object? sender, WaveInEventArgs e)
+    {
+        _processor.ProcessFloat32Stereo(e.Buffer, 0, e.BytesRecorded);
+        _ = _streamer.WritePcmAsync(e.Buffer, 0, e.BytesRecorded);
+    }
+
+    private async Task StopTransmissionAsync()
+    {
+        StopButton.IsEnabled = false;
+        StopCapture();
+        await _streamer.StopAsync();
+        StartButton.IsEnabled = true;
+    }
+
+    private async void OnStreamerError(string message)
+    {
+        ShowError(message);
+        // Cleans the failed session up so that start works again.
+        await StopTransmissionAsync();
+    }
+
+    private void OnClosed(object? sender, EventArgs e)
+    {
+        _gainReductionTimer.Stop();
+        StopCapture();
+        // Dispose waits for StopAsync; on a pool thread its awaits don't need this UI thread.
+        Task.Run(_streamer.Dispose).Wait();
+    }
+
+    private void AppendLog(string message)
+    {
+        LogTextBox.AppendText($"{DateTime.Now:HH:mm:ss} {message}{Environment.NewLine}");
+        LogTextBox.ScrollToEnd();
+    }
+
+    private void ShowStatus(string message, Brush brush)
+    {
+        StatusText.Foreground = brush;
+        StatusText.Text = message;
+    }
+
+    private void ShowError(string message)
+    {
+        ShowStatus(message, Brushes.IndianRed);
+    }
+}
