@@ -10,12 +10,28 @@ public partial class App : Application
 
         // Evita que el cierre de MainWindow termine el proceso antes de instanciar AAC Encoder.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
-        OpenEncoder();
+
+        string? licenseKey = LicenseManager.LoadLicenseKey();
+
+        if (licenseKey is null)
+        {
+            LicenseWindow licenseWindow = new();
+
+            if (licenseWindow.ShowDialog() != true)
+            {
+                Shutdown();
+                return;
+            }
+
+            licenseKey = licenseWindow.ActivatedLicenseKey;
+        }
+
+        OpenEncoder(licenseKey);
     }
 
-    private void OpenEncoder()
+    private void OpenEncoder(string licenseKey)
     {
-        MainWindow window = new();
+        MainWindow window = new(licenseKey);
         MainWindow = window;
         // From here on, closing the main window ends the application.
         ShutdownMode = ShutdownMode.OnMainWindowClose;

@@ -68,8 +68,11 @@ public sealed class LicenseManager
                 "application/json");
 
             // A non-success HTTP status is not checked here; the body is still parsed and its own
-            // ok/code decide the result.
-            using var response = await Http.PostAsync(ApiUrl, content);
+            // ok/code decide the result. SOLVIRIA_LICENSE_URL, read at each call, points the check at
+            // another server, such as the tests' stand-in.
+            using var response = await Http.PostAsync(
+                Environment.GetEnvironmentVariable("SOLVIRIA_LICENSE_URL") ?? ApiUrl,
+                content);
 
             var text = await response.Content.ReadAsStringAsync();
 

@@ -11,7 +11,8 @@ namespace CyvoBex;
 
 /// <summary>
 /// Encoder window: captures the default input device, runs it through the dynamics processor and
-/// hands it to the AAC/Icecast streamer.
+/// hands it to the AAC/Icecast streamer. Transmission starts only once the Beta licence has been
+/// checked, and the licence watchdog can stop it.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -20,9 +21,13 @@ public partial class MainWindow : Window
     private readonly AacIcecastStreamer _streamer = new();
     private readonly AudioDynamicsProcessor _processor = new(SampleRate);
     private readonly DispatcherTimer _gainReductionTimer;
+    private readonly LicenseWatchdog _licenseWatchdog;
     private WasapiCapture? _capture;
+    private bool _licenseChecked;
+    private bool _licenseRevoked;
+    private bool _offlineGraceExpired;
 
-    public MainWindow()
+    public MainWindow(string licenseKey)
     {
         InitializeComponent();
 
@@ -45,7 +50,81 @@ public partial class MainWindow : Window
         };
         _gainReductionTimer.Start();
 
+        _licenseWatchdog = new LicenseWatchdog(licenseKey);
+        _licenseWatchdog.StateChanged += (_, args) =>
+        {
+            // Raised on whatever thread finished the check.
+            if (Dispatcher.CheckAccess())
+                OnLicenseStateChanged(args);
+            else
+                Dispatcher.BeginInvoke(() => OnLicenseStateChanged(args));
+        };
+        _licenseWatchdog.Start();
+
+        Loaded += OnLoaded;
         Closed += OnClosed;
+    }
+
+    private async void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        var result = await _licenseWatchdog.ValidateNowAsync();
+        _licenseChecked = true;
+
+        // A refusal has already shown its own message through StateChanged.
+        if (result.Ok)
+            ShowStatus("Licencia Beta verificada. Listo para transmitir.", Brushes.LightSteelBlue);
+
+        UpdateStartButton();
+    }
+
+    private async void OnLicenseStateChanged(LicenseWatchdogEventArgs e)
+    {
+        switch (e.State)
+        {
+            case LicenseWatchdogState.Expired:
+            case LicenseWatchdogState.MachineMismatch:
+            case LicenseWatchdogState.Blocked:
+            case LicenseWatchdogState.Invalid:
+                _licenseRevoked = true;
+                // Stopped, so that the dialog does not come back with every check.
+                _licenseWatchdog.Stop();
+                // The next start asks for a key again.
+                LicenseManager.DeleteLicenseKey();
+                ShowError(e.Message);
+
+                if (_streamer.IsRunning)
+                    await StopTransmissionAsync();
+
+                var expirationWindow = new ExpirationWindow { Owner = this };
+                expirationWindow.MessageText.Text = e.Message;
+                expirationWindow.ShowDialog();
+                break;
+
+            case LicenseWatchdogState.OfflineGraceExpired:
+                _offlineGraceExpired = true;
+                ShowError(e.Message);
+
+                if (_streamer.IsRunning)
+                    await StopTransmissionAsync();
+                break;
+
+            case LicenseWatchdogState.Valid:
+                _offlineGraceExpired = false;
+                ShowStatus(e.Message, Brushes.LightGreen);
+                break;
+
+            case LicenseWatchdogState.GracePeriod:
+                ShowStatus(e.Message, Brushes.Khaki);
+                break;
+        }
+
+        UpdateStartButton();
+    }
+
+    private void UpdateStartButton()
+    {
+        StartButton.IsEnabled =
+            _licenseChecked && !_licenseRevoked && !_offlineGraceExpired && !_streamer.IsRunning;
     }
 
     private async void StartButton_Click(object sender, RoutedEventArgs e)
@@ -78,7 +157,7 @@ public partial class MainWindow : Window
                 await _streamer.StopAsync();
 
             ShowError(ex.Message);
-            StartButton.IsEnabled = true;
+            UpdateStartButton();
         }
     }
 
@@ -134,7 +213,7 @@ public partial class MainWindow : Window
         StopButton.IsEnabled = false;
         StopCapture();
         await _streamer.StopAsync();
-        StartButton.IsEnabled = true;
+        UpdateStartButton();
     }
 
     private async void OnStreamerError(string message)
@@ -147,6 +226,7 @@ public partial class MainWindow : Window
     private void OnClosed(object? sender, EventArgs e)
     {
         _gainReductionTimer.Stop();
+        _licenseWatchdog.Dispose();
         StopCapture();
         // Dispose waits for StopAsync; on a pool thread its awaits don't need this UI thread.
         Task.Run(_streamer.Dispose).Wait();
