@@ -151,10 +151,9 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            StopCapture();
-
+            // A capture that failed to start leaves the streamer running.
             if (_streamer.IsRunning)
-                await _streamer.StopAsync();
+                await StopTransmissionAsync();
 
             ShowError(ex.Message);
             UpdateStartButton();
