@@ -1342,7 +1342,8 @@ public sealed class AacIcecastStreamer : IDisposable
     {
         try
         {
-            StopAsync().GetAwaiter().GetResult();
+            // Run on the pool, so that StopAsync's awaits never wait for a caller's blocked UI thread.
+            Task.Run(StopAsync).GetAwaiter().GetResult();
         }
         catch
         {

@@ -227,8 +227,7 @@ public partial class MainWindow : Window
         _gainReductionTimer.Stop();
         _licenseWatchdog.Dispose();
         StopCapture();
-        // Dispose waits for StopAsync; on a pool thread its awaits don't need this UI thread.
-        Task.Run(_streamer.Dispose).Wait();
+        _streamer.Dispose();
     }
 
     private void AppendLog(string message)

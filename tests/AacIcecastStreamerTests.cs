@@ -77,6 +77,34 @@ public class AacIcecastStreamerTests
         Assert.DoesNotContain(log, line => line.StartsWith("FFMPEG_STARTED"));
     }
 
+    [Fact]
+    public async Task DisposeOnAUiThreadWhileFfmpegRunsDoesNotHang()
+    {
+        var streamer = new AacIcecastStreamer();
+        await streamer.StartAsync(Host, Port, "/dispose-" + Guid.NewGuid().ToString("N"), "source", SourcePassword);
+
+        var uiThread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new UiThreadContext());
+            streamer.Dispose();
+        }) { IsBackground = true };
+        uiThread.Start();
+
+        Assert.True(uiThread.Join(TimeSpan.FromSeconds(10)), "Dispose hung on a thread with a synchronization context");
+        Assert.False(streamer.IsRunning);
+    }
+
+    /// <summary>
+    /// Like a UI thread's context: what is posted waits for the thread's own loop, which never runs
+    /// while the thread is blocked.
+    /// </summary>
+    private sealed class UiThreadContext : SynchronizationContext
+    {
+        private readonly ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+    }
+
     /// <summary>
     /// Feeds a -6 dBFS 440 Hz sine in 1024-frame blocks at about real time.
     /// </summary>
