@@ -321,10 +321,8 @@ public sealed class AacIcecastStreamer : IDisposable
 
             Trace(
                 $"AAC_STARTED host={host} port={port} mount={mountPoint} " +
-                $"codec=AAC-LC bitrate={bitrateKbps}kbps sampleRate=48000 channels=2");
-
-            // Start is synchronous. This await only gives the method its async form.
-            await Task.CompletedTask;
+                $"codec=AAC-LC bitrate={bitrateKbps}kbps " +
+                $"sampleRate={SampleRate} channels={Channels}");
         }
         catch
         {
