@@ -95,14 +95,14 @@ public class AacIcecastStreamerTests
     }
 
     /// <summary>
-    /// Like a UI thread's context: what is posted waits for the thread's own loop, which never runs
-    /// while the thread is blocked.
+    /// Like a blocked UI thread's context: what is posted would wait for the thread's own loop, so
+    /// it never runs.
     /// </summary>
     private sealed class UiThreadContext : SynchronizationContext
     {
-        private readonly ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
-
-        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+        }
     }
 
     /// <summary>
